@@ -48,4 +48,6 @@ internal sealed class TcpChannel : IModbusChannel
         byte[] requestPdu,
         CancellationToken cancellationToken = default)
         => _master.ExecutePduAsync(Settings, slaveId, requestPdu, cancellationToken);
+
+    public Task CloseAsync() => _master.CloseAsync();
 }

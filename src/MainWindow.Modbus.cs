@@ -17,13 +17,6 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using WpfContextMenu = System.Windows.Controls.ContextMenu;
-using WpfUserControl = System.Windows.Controls.UserControl;
-using WpfMenuItem = System.Windows.Controls.MenuItem;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
-using WpfMessageBox = System.Windows.MessageBox;
 
 namespace WpfApp1;
 
@@ -422,3 +415,62 @@ internal sealed record SerialConnectionSettings(
     int DataBits,
     StopBits StopBits,
     int TimeoutMilliseconds);
+
+internal sealed record ModbusWriteResponse(
+    byte SlaveId,
+    byte FunctionCode,
+    ushort Address,
+    ushort Value,
+    byte? ExceptionCode)
+{
+    public bool IsSuccess => ExceptionCode is null;
+}
+
+internal sealed record ModbusWriteTraceResult(
+    byte[] RequestFrame,
+    byte[] ResponseFrame,
+    ModbusWriteResponse? Response,
+    ModbusReadFailureKind FailureKind,
+    string? FailureMessage);
+
+/// <summary>
+/// The serial twin of TcpChannel: one settings snapshot and CRC order passed with every call to
+/// the shared RTU master.
+/// </summary>
+internal sealed class RtuChannel : IModbusChannel
+{
+    private readonly ModbusRtuMaster _master;
+    private readonly bool _swapCrcBytes;
+
+    public RtuChannel(SerialConnectionSettings settings, ModbusRtuMaster master, bool swapCrcBytes)
+    {
+        Settings = settings;
+        _master = master;
+        _swapCrcBytes = swapCrcBytes;
+    }
+
+    public SerialConnectionSettings Settings { get; }
+
+    public Task<ModbusReadTraceResult> ReadRegistersAsync(
+        byte slaveId,
+        ushort registerAddress,
+        ushort quantity,
+        byte functionCode,
+        CancellationToken cancellationToken = default)
+        => _master.ReadRegistersWithTraceAsync(Settings, slaveId, registerAddress, quantity, functionCode, _swapCrcBytes, cancellationToken);
+
+    public Task<ModbusWriteTraceResult> WriteSingleRegisterAsync(
+        byte slaveId,
+        ushort registerAddress,
+        ushort value,
+        CancellationToken cancellationToken = default)
+        => _master.WriteSingleRegisterWithTraceAsync(Settings, slaveId, registerAddress, value, _swapCrcBytes, cancellationToken);
+
+    public Task<ModbusPduTraceResult> ExecutePduAsync(
+        byte slaveId,
+        byte[] requestPdu,
+        CancellationToken cancellationToken = default)
+        => _master.ExecutePduAsync(Settings, slaveId, requestPdu, _swapCrcBytes, cancellationToken);
+
+    public Task CloseAsync() => _master.CloseAsync();
+}

@@ -648,6 +648,60 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Probes StartId..EndId for every checked serial combination on the selected port. Each hit is
+    /// listed with its settings; the first one is put into the controls. Without the full-range
+    /// option the search ends at the first hit. A stop surfaces as OperationCanceledException.
+    /// </summary>
+    private async Task AutoDetectCommunicationAsync(IdScanParameters parameters, CancellationToken cancellationToken)
+    {
+        var candidates = SerialScanPlan.Build(
+            GetSelectedPortName(),
+            GetTimeoutMilliseconds(),
+            SelectedScanOptions<int>(ScanBaudRatesPanel),
+            SelectedScanOptions<int>(ScanDataBitsPanel),
+            SelectedScanOptions<Parity>(ScanParitiesPanel),
+            SelectedScanOptions<StopBits>(ScanStopBitsPanel));
+        UpdateOperationStatus(OperationKind.AutoDetect, $"正在探测 {candidates.Length} 组串口参数，ID {parameters.StartId}~{parameters.EndId}。", true);
+
+        foreach (var settings in candidates)
+        {
+            var channel = new RtuChannel(settings, _modbusMaster, SwapCrcBytesCheckBox.IsChecked == true);
+            for (var id = parameters.StartId; id <= parameters.EndId; id++)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                UpdateOperationStatus(OperationKind.AutoDetect, $"正在尝试 {settings.BaudRate} / {FormatSerialFormat(settings)} / ID {id}，已发现 {DiscoveredDevicesListBox.Items.Count} 个。", false);
+                var response = await TryReadRegisterAsync(channel, (byte)id, parameters.RegisterAddress, parameters.FunctionCode, cancellationToken);
+                cancellationToken.ThrowIfCancellationRequested();
+                if (response is null)
+                {
+                    continue;
+                }
+
+                if (DiscoveredDevicesListBox.Items.Count == 0)
+                {
+                    ApplyConnectionSettingsToUi(settings);
+                    TargetSlaveIdTextBox.Text = id.ToString();
+                }
+
+                var item = $"ID {id} · {settings.BaudRate} · {settings.DataBits} · {FormatParity(settings.Parity)} · {FormatStopBits(settings.StopBits)}";
+                DiscoveredDevicesListBox.Items.Add(item);
+                Log(item);
+                IdScanResultTextBlock.Text = item;
+                if (!parameters.ScanFullRange)
+                {
+                    UpdateOperationStatus(OperationKind.AutoDetect, "参数探测成功：" + item, false);
+                    return;
+                }
+            }
+        }
+
+        var summary = $"参数探测完成，{candidates.Length} 组参数中共发现 {DiscoveredDevicesListBox.Items.Count} 个可响应的 ID。";
+        IdScanResultTextBlock.Text = summary;
+        UpdateOperationStatus(OperationKind.AutoDetect, summary, false);
+        Log(summary, false);
+    }
+
+    /// <summary>
     /// Compact serial format. Example: 8 data bits, None, One gives "8N1"; 7 data bits, Even, Two
     /// gives "7E2".
     /// </summary>
@@ -2473,3 +2527,5 @@ public partial class MainWindow : Window
         };
     }
 }
+
+internal sealed record IdScanParameters(int StartId, int EndId, ushort RegisterAddress, byte FunctionCode, bool ScanFullRange);

@@ -9,11 +9,11 @@ internal static class ModbusProtocol
         new(0x01, "读线圈", "00 00 00 08", "起始地址(2字节) 数量(2字节，1~2000)"), new(0x02, "读离散输入", "00 00 00 08", "起始地址(2) 数量(2，1~2000)"),
         new(0x03, "读保持寄存器", "00 00 00 01", "起始地址(2) 数量(2，1~125)"), new(0x04, "读输入寄存器", "00 00 00 01", "起始地址(2) 数量(2，1~125)"),
         new(0x05, "写单线圈", "00 00 FF 00", "地址(2) 值(2)：FF 00=开，00 00=关"), new(0x06, "写单寄存器", "00 00 00 01", "地址(2) 值(2)"),
-        new(0x07, "读异常状态", "", "无需数据；返回8位异常状态。", ReadOnly: true), new(0x08, "诊断", "00 00 12 34", "子功能(2) 数据(2)；00=回送，01=重启，04=只听，0A=清计数，其他见说明。", ReadOnly: true),
-        new(0x0B, "读通信事件计数", "", "无需数据；返回状态与事件计数。", ReadOnly: true), new(0x0C, "读通信事件日志", "", "无需数据；返回状态、事件数、消息数和事件字节。", ReadOnly: true),
+        new(0x07, "读异常状态", "", "无需数据；返回8位异常状态。", SerialOnly: true), new(0x08, "诊断", "00 00 12 34", "子功能(2) 数据(2)；00=回送，01=重启，04=只听，0A=清计数，其他见说明。", SerialOnly: true),
+        new(0x0B, "读通信事件计数", "", "无需数据；返回状态与事件计数。", SerialOnly: true), new(0x0C, "读通信事件日志", "", "无需数据；返回状态、事件数、消息数和事件字节。", SerialOnly: true),
         new(0x0F, "写多线圈", "00 00 00 08 01 55", "起址(2) 数量(2，1~1968) 字节数(1) 位数据(低位在前)"),
         new(0x10, "写多寄存器", "00 00 00 02 04 00 01 00 02", "起址(2) 数量(2，1~123) 字节数(1) 寄存器值(各2字节)"),
-        new(0x11, "读从站标识", "", "无需数据；返回从站ID、运行指示及附加数据。", ReadOnly: true),
+        new(0x11, "读从站标识", "", "无需数据；返回从站ID、运行指示及附加数据。", SerialOnly: true),
         new(0x14, "读文件记录", "07 06 00 01 00 00 00 01", "字节数(1)；每组：06 文件号(2，1~65535) 记录号(2，0~9999) 长度(2)"),
         new(0x15, "写文件记录", "09 06 00 01 00 00 00 01 12 34", "字节数(1)；每组：06 文件号(2) 记录号(2) 长度(2) 值(各2字节)"),
         new(0x16, "掩码写寄存器", "00 00 FF 00 00 01", "地址(2) AND掩码(2) OR掩码(2)"),
@@ -197,3 +197,15 @@ internal static class ModbusProtocol
         0x01 => "非法功能", 0x02 => "非法数据地址", 0x03 => "非法数据值", 0x04 => "服务器设备故障", 0x05 => "确认（正在处理）", 0x06 => "服务器设备忙", 0x08 => "存储奇偶校验错误", 0x0A => "网关路径不可用", 0x0B => "网关目标设备未响应", _ => "设备定义的异常"
     };
 }
+
+internal sealed record ModbusFunction(byte Code, string Label, string Example, string Help, bool SerialOnly = false);
+
+/// <summary>
+/// Values holds the decoded registers or bits of a read; other functions leave it empty.
+/// </summary>
+internal sealed record ModbusPduResponse(byte FunctionCode, byte[] Data, ushort[] Values, byte? ExceptionCode, string Description)
+{
+    public bool IsSuccess => ExceptionCode is null;
+}
+
+internal sealed class ModbusProtocolException(string message) : Exception(message);

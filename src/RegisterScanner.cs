@@ -27,11 +27,10 @@ internal enum OperationKind
     FunctionRequest
 }
 
-internal enum ConnectionMode
-{
-    Rtu,
-    Tcp
-}
+/// <summary>
+/// One register or bit read by the scan; Note carries what the row shows beside it.
+/// </summary>
+internal sealed record RegisterScanResult(int Address, byte FunctionCode, ushort Value, DateTime Timestamp, string Note);
 
 /// <summary>
 /// ToString returns Label, so a bound list shows the label. Kind selects the Decode branch, and
