@@ -1,8 +1,7 @@
 /*
  * Stand-in for the licence store. The activation-code check, its key maker and its activation
- * window lie outside this project's files, so this stand-in always answers "not activated" and
- * hands back no machine code (the window then shows MachineCodeProvider's). No key, setting or
- * date changes that answer; Clear has nothing to clear.
+ * window lie outside this project's files, so this stand-in always answers "not activated" with
+ * this machine's code. No key, setting or date changes that answer; Clear has nothing to clear.
  */
 namespace WpfApp1;
 
@@ -10,7 +9,7 @@ internal sealed class LicenseStore
 {
     public bool IsActivated(out string machineCode)
     {
-        machineCode = string.Empty;
+        machineCode = MachineCodeProvider.GetMachineCode();
         return false;
     }
 
