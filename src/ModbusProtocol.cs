@@ -182,7 +182,7 @@ internal static class ModbusProtocol
         Require(sub <= 4 || (sub is >= 0x0A and <= 0x12) || sub == 0x14, "未定义的诊断子功能。");
         if (sub != 0) Size(pdu, 5);
         if (sub == 0x0001) { Require(Word(pdu, 3) is 0 or 0xFF00, "重启选项只能为0000或FF00。"); return; }
-        if (sub == 0x0003) { Require(pdu[3] == 0, "ASCII分隔符需要高字节为00。"); return; }
+        if (sub == 0x0003) { Require(pdu[4] == 0, "ASCII分隔符需要低字节为00。"); return; }
         if (sub == 0) return;
         Require(Word(pdu, 3) == 0, "此诊断子功能的数据必须为0000。");
     }

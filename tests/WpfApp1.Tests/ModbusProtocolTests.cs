@@ -13,6 +13,7 @@ public sealed class ModbusProtocolTests
     [InlineData("10 00 00 00 02 02 00 01")]   // byte count against quantity
     [InlineData("0F 00 00 00 03 01 0F")]      // padding bits set
     [InlineData("08 00 05 00 00")]            // undefined diagnostic
+    [InlineData("08 00 03 00 0A")]            // ASCII delimiter with a nonzero low byte
     [InlineData("2B 0E 01 03")]               // basic identification object 03
     [InlineData("14 07 06 00 00 00 00 00 01")] // file number 0
     public void ValidateRequestRefusesMalformedPdus(string hex) =>
@@ -21,6 +22,7 @@ public sealed class ModbusProtocolTests
     [Theory]
     [InlineData("10 00 00 00 02 04 00 01 00 02")]
     [InlineData("08 00 00 12 34 56 78")]
+    [InlineData("08 00 03 0A 00")]            // ASCII delimiter LF
     [InlineData("2B 0E 01 00")]
     public void ValidateRequestAcceptsWellFormedPdus(string hex) =>
         ModbusProtocol.ValidateRequest(ModbusProtocol.ParseHex(hex));
