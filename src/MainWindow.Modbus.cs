@@ -120,7 +120,7 @@ internal sealed class ModbusRtuMaster : IDisposable
                 // The reply timeout is counted from after the write, not from the start of the
                 // call.
                 var stopwatch = Stopwatch.StartNew();
-                double firstResponseByteMs = 0;
+                double lastResponseByteMs = 0;
                 var rawReadBuffer = new byte[256];
                 try
                 {
@@ -136,10 +136,9 @@ internal sealed class ModbusRtuMaster : IDisposable
                         {
                             int count = port.Read(rawReadBuffer, 0, Math.Min(bytesToRead, rawReadBuffer.Length));
                             responseBytes.AddRange(rawReadBuffer.AsSpan(0, count).ToArray());
-                            // Updated on every chunk, not only the first, so it holds the time the
-                            // most recent bytes arrived; the idle check below measures silence
-                            // from it.
-                            firstResponseByteMs = stopwatch.Elapsed.TotalMilliseconds;
+                            // The time the most recent bytes arrived; the idle check below
+                            // measures silence from it.
+                            lastResponseByteMs = stopwatch.Elapsed.TotalMilliseconds;
 
                             int? responseLength = ModbusProtocol.GetRtuResponseLength(responseBytes);
                             // A reply that has already grown past 256 bytes, or whose expected
@@ -192,7 +191,7 @@ internal sealed class ModbusRtuMaster : IDisposable
                         if (responseBytes.Count >= 2 &&
                             ModbusProtocol.GetRtuResponseLength(responseBytes) is null &&
                             pdu[0] != 8 &&
-                            stopwatch.Elapsed.TotalMilliseconds - firstResponseByteMs >= Math.Max(5, silentTimeMs))
+                            stopwatch.Elapsed.TotalMilliseconds - lastResponseByteMs >= Math.Max(5, silentTimeMs))
                         {
                             break;
                         }
