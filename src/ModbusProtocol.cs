@@ -42,12 +42,12 @@ internal static class ModbusProtocol
 
     public static void ValidateRequest(byte[] pdu)
     {
-        int n = pdu.Length; Require(n is >= 1 and <= 253, "PDU长度必须在1~253字节之间。");
+        Require(pdu.Length is >= 1 and <= 253, "PDU长度必须在1~253字节之间。");
         byte f = pdu[0]; Require(f is >= 1 and <= 127, "请求功能码必须在01~7F之间。");
         switch (f)
         {
             case 0x01 or 0x02 or 0x03 or 0x04: Size(pdu, 5); Range(pdu, 1, 3, pdu[0] <= 2 ? 2000 : 125); break;
-            case 0x05: Size(pdu, 5); var v = Word(pdu, 3); Require(v is 0 or 0xFF00, "单线圈值只能为 FF00 或 0000。"); break;
+            case 0x05: Size(pdu, 5); Require(Word(pdu, 3) is 0 or 0xFF00, "单线圈值只能为 FF00 或 0000。"); break;
             case 0x06: Size(pdu, 5); break;
             case 0x07: case 0x0B: case 0x0C: case 0x11: Size(pdu, 1); break;
             case 0x08: ValidateDiagnostic(pdu); break;
@@ -86,7 +86,7 @@ internal static class ModbusProtocol
 
     public static ModbusPduResponse ParseResponse(byte[] request, byte[] pdu)
     {
-        var res = pdu.Length; Require(res is >= 1 and <= 253, "响应PDU长度无效。");
+        Require(pdu.Length is >= 1 and <= 253, "响应PDU长度无效。");
         if (pdu[0] == (request[0] | 0x80)) { Size(pdu, 2); Require(pdu[1] != 0, "异常码不能为00。"); return new ModbusPduResponse(pdu[0], pdu[1..], [], pdu[1], $"异常码 0x{pdu[1]:X2}：{ExceptionName(pdu[1])}"); }
         Require(pdu[0] == request[0], $"功能码不匹配，期望{request[0]:X2}，收到{pdu[0]:X2}。");
         switch (pdu[0])
@@ -140,7 +140,7 @@ internal static class ModbusProtocol
 
     public static byte[] UnwrapRtu(byte[] frame, byte slaveId, bool swap)
     {
-        int length = frame.Length; Require(length is >= 4 and <= 256, "RTU响应长度无效。"); Require(frame[0] == slaveId, "RTU从站ID不匹配。");
+        Require(frame.Length is >= 4 and <= 256, "RTU响应长度无效。"); Require(frame[0] == slaveId, "RTU从站ID不匹配。");
         ushort crc = ComputeCrc(frame.AsSpan(0, frame.Length - 2));
         Require(frame[^2] == (swap ? (byte)(crc >> 8) : (byte)crc) && frame[^1] == (swap ? (byte)crc : (byte)(crc >> 8)), "CRC校验失败。");
         return frame[1..^2];
@@ -163,7 +163,7 @@ internal static class ModbusProtocol
     private static void Range(byte[] pdu, int addressOffset, int quantityOffset, int maximum)
     {
         ushort quantity = Word(pdu, quantityOffset); Require(quantity is >= 1 && quantity <= maximum, $"数量必须在1~{maximum}之间。");
-        Require(((ushort)Word(pdu, addressOffset) + quantity) <= 65536, "地址范围超过65535。");
+        Require(Word(pdu, addressOffset) + quantity <= 65536, "地址范围超过65535。");
     }
 
     private static void ValidateEncapsulate(byte[] pdu)
