@@ -40,10 +40,7 @@ public partial class MainWindow : Window
         int StartAddress,
         int EndAddress,
         int NextAddress,
-        bool SwapCrcBytes)
-    {
-        public IModbusChannel Channel { get; } = Channel;
-    }
+        bool SwapCrcBytes);
 
     /// <summary>
     /// Which long task is running. None means idle. Only one task runs at a time, and UpdateUiState
